@@ -50,15 +50,8 @@ namespace Core.Tests
         }
     }
 
-    public class ReadTests : IClassFixture<Game>
+    public class ReadTests(Game game) : IClassFixture<Game>
     {
-        private readonly Game game;
-
-        public ReadTests(Game game)
-        {
-            this.game = game;
-        }
-
         [Fact]
         public void AttachesByWindowTitle()
         {
@@ -104,15 +97,8 @@ namespace Core.Tests
         }
     }
 
-    public class WriteTests : IClassFixture<Game>
+    public class WriteTests(Game game) : IClassFixture<Game>
     {
-        private readonly Game game;
-
-        public WriteTests(Game game)
-        {
-            this.game = game;
-        }
-
         [Fact]
         public void WritesAtAnAddress()
         {
