@@ -134,6 +134,7 @@ namespace Core
                 {
                     State = StateEnum.BASEADDRESS;
                     CloseHandle(hProcess);
+                    hProcess = IntPtr.Zero;
                     return false;
                 }
                 else
@@ -249,7 +250,7 @@ namespace Core
             LastErrorCode = 0;
             if (!WriteProcessMemory(hProcess, lpAddress, buffer, nSize, out lpNumberOfBytesWrite))
             {
-                LastErrorCode = GetLastError();
+                LastErrorCode = (uint)Marshal.GetLastWin32Error();
                 return false;
             }
             return true;

@@ -1,7 +1,8 @@
 /* Stand-in for the kernel32 and user32 calls that src/MemReader.cs makes, for running it off
    Windows. Windows are the X display's top-level windows, found by WM_NAME, with the process id
    in _NET_WM_PID; processes and their memory are read through /proc. A process handle and a
-   snapshot handle are the process id itself, so CloseHandle has nothing to close. */
+   snapshot handle are the process id itself, so CloseHandle has nothing to close. The last error
+   is errno, where .NET looks for it off Windows when an import sets SetLastError. */
 #include <X11/Xlib.h>
 #include <X11/Xatom.h>
 #include <errno.h>
@@ -32,8 +33,6 @@ typedef struct
     char szExePath[260];
 } MODULEENTRY32;
 
-static __thread uint32_t last_error;
-
 static int ignore_error(Display *display, XErrorEvent *error)
 {
     return 0;
@@ -47,7 +46,7 @@ static Display *open_display(void)
 
 uint32_t GetLastError(void)
 {
-    return last_error;
+    return errno;
 }
 
 int CloseHandle(intptr_t handle)
@@ -110,7 +109,7 @@ intptr_t OpenProcess(int dwDesiredAccess, int bInheritHandle, uint32_t dwProcess
     int fd = open_memory(dwProcessId, O_RDWR);
     if (fd < 0)
     {
-        last_error = errno == ENOENT ? ERROR_INVALID_PARAMETER : ERROR_ACCESS_DENIED;
+        errno = errno == ENOENT ? ERROR_INVALID_PARAMETER : ERROR_ACCESS_DENIED;
         return 0;
     }
     close(fd);
@@ -123,7 +122,7 @@ intptr_t CreateToolhelp32Snapshot(uint32_t dwFlags, uint32_t th32ProcessID)
     snprintf(path, sizeof path, "/proc/%u/maps", th32ProcessID);
     if (access(path, R_OK) != 0)
     {
-        last_error = errno == ENOENT ? ERROR_INVALID_PARAMETER : ERROR_ACCESS_DENIED;
+        errno = errno == ENOENT ? ERROR_INVALID_PARAMETER : ERROR_ACCESS_DENIED;
         return -1;
     }
     return th32ProcessID;
@@ -139,7 +138,7 @@ int Module32First(intptr_t hSnapshot, MODULEENTRY32 *lpme)
     FILE *maps;
     if (lpme->dwSize < sizeof *lpme)
     {
-        last_error = ERROR_BAD_LENGTH;
+        errno = ERROR_BAD_LENGTH;
         return 0;
     }
     snprintf(path, sizeof path, "/proc/%ld/exe", (long)hSnapshot);
@@ -147,7 +146,7 @@ int Module32First(intptr_t hSnapshot, MODULEENTRY32 *lpme)
     snprintf(path, sizeof path, "/proc/%ld/maps", (long)hSnapshot);
     if (length < 0 || (maps = fopen(path, "r")) == NULL)
     {
-        last_error = ERROR_ACCESS_DENIED;
+        errno = ERROR_ACCESS_DENIED;
         return 0;
     }
     exe[length] = '\0';
@@ -163,7 +162,7 @@ int Module32First(intptr_t hSnapshot, MODULEENTRY32 *lpme)
     fclose(maps);
     if (base == 0)
     {
-        last_error = ERROR_INVALID_PARAMETER;
+        errno = ERROR_INVALID_PARAMETER;
         return 0;
     }
     lpme->modBaseAddr = (uint8_t *)base;
@@ -183,7 +182,7 @@ static int copy_memory(intptr_t hProcess, uint64_t lpBaseAddress, void *lpBuffer
     if (fd < 0)
     {
         *lpNumberOfBytes = 0;
-        last_error = ERROR_INVALID_HANDLE;
+        errno = ERROR_INVALID_HANDLE;
         return 0;
     }
     done = write ? pwrite(fd, lpBuffer, nSize, (off_t)lpBaseAddress) : pread(fd, lpBuffer, nSize, (off_t)lpBaseAddress);
@@ -191,7 +190,7 @@ static int copy_memory(intptr_t hProcess, uint64_t lpBaseAddress, void *lpBuffer
     *lpNumberOfBytes = done < 0 ? 0 : (int)done;
     if (done != nSize)
     {
-        last_error = ERROR_PARTIAL_COPY;
+        errno = ERROR_PARTIAL_COPY;
         return 0;
     }
     return 1;
