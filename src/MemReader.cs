@@ -20,7 +20,7 @@ namespace Core
         private const int PROCESS_VM_WRITE = 32;
         private const int PROCESS_VM_OPERATION = 8;
 
-        [DllImport("KERNEL32.DLL ", EntryPoint = "CloseHandle")]
+        [DllImport("kernel32.dll", EntryPoint = "CloseHandle")]
         public static extern int CloseHandle(IntPtr handle);
         [DllImport("User32.dll", EntryPoint = "FindWindow")]
         private static extern IntPtr FindWindow(string lpClassName, string lpWindowName);
@@ -84,12 +84,11 @@ namespace Core
         [DllImport("kernel32.dll")]
         static extern bool Module32First(IntPtr hSnapshot, ref MODULEENTRY32 lpme);
 
-        [DllImport("kernel32.dll ", EntryPoint = "ReadProcessMemory")]
+        [DllImport("kernel32.dll", EntryPoint = "ReadProcessMemory")]
         public static extern bool ReadProcessMemory(IntPtr hProcess, ulong lpBaseAddress, byte[] lpBuffer, int nSize, ref int lpNumberOfBytesRead);
-        [DllImport("kernel32.dll ", EntryPoint = "ReadProcessMemory")]
-        
+        [DllImport("kernel32.dll", EntryPoint = "ReadProcessMemory")]
         public static extern bool ReadProcessMemory(IntPtr hProcess, ulong lpBaseAddress, ref ulong lpBuffer, int nSize, ref int lpNumberOfBytesRead);
-        [DllImport("kernel32.dll ", EntryPoint = "ReadProcessMemory")]
+        [DllImport("kernel32.dll", EntryPoint = "ReadProcessMemory")]
         public static extern bool ReadProcessMemory(IntPtr hProcess, ulong lpBaseAddress, ref uint lpBuffer, int nSize, ref int lpNumberOfBytesRead);
 
         [DllImport("kernel32.dll", EntryPoint = "WriteProcessMemory", SetLastError = true)]
