@@ -94,7 +94,7 @@ namespace Core
         [DllImport("kernel32.dll", EntryPoint = "WriteProcessMemory", SetLastError = true)]
         public static extern bool WriteProcessMemory(IntPtr hProcess, ulong lpBaseAddress, byte[] lpBuffer, int nSize, out int lpNumberOfBytesWritten);
 
-        IntPtr hProcess = new IntPtr(0);
+        IntPtr hProcess = IntPtr.Zero;
         public StringBuilder ErrorLog = new StringBuilder("",256 * 256);
         /// <summary>
         /// The constructor never throws, so check State before use. On failure hProcess may be
