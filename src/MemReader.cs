@@ -197,8 +197,6 @@ namespace Core
         }
         public bool MultiPtrRead(ulong lpAddress, out byte[] buffer, int nSize, ref int lpNumberOfBytesRead)
         {
-            buffer = null;
-
             buffer = new byte[nSize];
             return ReadProcessMemory(hProcess, lpAddress, buffer, nSize, ref lpNumberOfBytesRead);
         }
