@@ -145,10 +145,10 @@ namespace Core
 
         private static ulong GetBaseAddr(uint pid)
         {
-            IntPtr md = CreateToolhelp32Snapshot((uint)SnapshotFlags.Module, pid);
+            IntPtr hSnapshot = CreateToolhelp32Snapshot((uint)SnapshotFlags.Module, pid);
             GetLastError();
             // -1 is INVALID_HANDLE_VALUE, the snapshot failure result.
-            if (md.ToInt64() == -1)
+            if (hSnapshot.ToInt64() == -1)
             {
                 Console.WriteLine("创建进程模块失败！");
                 return 0;
@@ -158,9 +158,9 @@ namespace Core
             me.dwSize = (uint)Marshal.SizeOf(me);
             // The result is unchecked; on failure modBaseAddr stays zero, which InitCore reports
             // as BASEADDRESS. The first listed module is taken as the main module.
-            Module32First(md, ref me);
+            Module32First(hSnapshot, ref me);
             long BaseAddress = me.modBaseAddr.ToInt64();
-            CloseHandle(md);
+            CloseHandle(hSnapshot);
             return (ulong)BaseAddress;
         }
 
